@@ -1,0 +1,54 @@
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+
+namespace AddinMediaShader 
+{
+    public class DodgeEffect : ShaderEffect 
+    {
+        public static readonly DependencyProperty InputProperty = RegisterPixelShaderSamplerProperty("Input", typeof(DodgeEffect), 0);
+        public static readonly DependencyProperty BlendProperty = RegisterPixelShaderSamplerProperty("Blend", typeof(DodgeEffect), 1);
+        public static readonly DependencyProperty GuideProperty = RegisterPixelShaderSamplerProperty("Guide", typeof(DodgeEffect), 2);
+        private static PixelShader pixelShader = new PixelShader();
+        static DodgeEffect()
+        {
+            pixelShader.UriSource = Global.MakePackUri("Shader/Dodge.ps");
+        }
+
+        public DodgeEffect()
+        {
+            this.PixelShader = pixelShader;
+            this.DdxUvDdyUvRegisterIndex = 6;
+            this.UpdateShaderValue(InputProperty);
+            this.UpdateShaderValue(BlendProperty);
+            this.UpdateShaderValue(GuideProperty);
+        }
+        public DodgeEffect(Brush brush, Brush guide)
+        {
+            this.PixelShader = pixelShader;
+            this.DdxUvDdyUvRegisterIndex = 6;
+            this.Blend = brush;
+            this.Guide = guide;
+            this.UpdateShaderValue(InputProperty);
+            this.UpdateShaderValue(BlendProperty);
+            this.UpdateShaderValue(GuideProperty);
+        }
+
+        [System.ComponentModel.Browsable(false)]
+        public Brush Input
+        {
+            get { return (Brush)GetValue(InputProperty); }
+            set { SetValue(InputProperty, value); }
+        }
+        public Brush Blend
+        {
+            get { return (Brush)GetValue(BlendProperty); }
+            set { SetValue(BlendProperty, value); }
+        }
+        public Brush Guide
+        {
+            get { return (Brush)GetValue(GuideProperty); }
+            set { SetValue(GuideProperty, value); }
+        }
+    }
+}
