@@ -19,6 +19,10 @@ namespace AddinMediaShader.Tests
         {
             { "Multiply", (a, b) => a * b },
             { "Screen", (a, b) => a + b - a * b },
+            { "Lighten", Math.Max },
+            { "Difference", (a, b) => Math.Abs(a - b) },
+            { "Exclusion", (a, b) => a + b - 2 * a * b },
+            { "Phoenix", (a, b) => Math.Min(a, b) - Math.Max(a, b) + 1 },
         };
         private static readonly string LibraryPath = Path.Combine(AppContext.BaseDirectory, "AddinMediaShader.dll");
         private static readonly Assembly Library;
@@ -33,11 +37,25 @@ namespace AddinMediaShader.Tests
         [Theory]
         [InlineData("Multiply", 0.3, 0.6)]
         [InlineData("Screen", 0.3, 0.6)]
+        [InlineData("Lighten", 0.3, 0.6)]
+        [InlineData("Difference", 0.3, 0.6)]
+        [InlineData("Exclusion", 0.3, 0.6)]
+        [InlineData("Phoenix", 0.3, 0.6)]
         public void ShaderBlendsByItsModesFormula(string mode, double a, double b)
         {
             double[][] layers = Layers(a, b);
 
             AssertPixel(Expected(Modes[mode], layers, 1), Run(mode, layers, float.NaN));
+        }
+
+        [Theory]
+        [InlineData(0.7)]
+        [InlineData(0)]
+        public void InkLaysTheBlendOverTheInputAtItsAlpha(double alpha)
+        {
+            double[][] layers = Layers(0.3, 0.6);
+
+            AssertPixel(Expected((a, b) => b, layers, alpha), Run("Ink", layers, (float)alpha));
         }
 
         [Theory]
