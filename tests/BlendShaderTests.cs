@@ -23,6 +23,12 @@ namespace AddinMediaShader.Tests
             { "Difference", (a, b) => Math.Abs(a - b) },
             { "Exclusion", (a, b) => a + b - 2 * a * b },
             { "Phoenix", (a, b) => Math.Min(a, b) - Math.Max(a, b) + 1 },
+            { "Overlay", (a, b) => HardLight(b, a) },
+            { "HardLight", HardLight },
+            { "SoftLight", (a, b) => b <= 0.5 ? a - (1 - 2 * b) * a * (1 - a) : a + (2 * b - 1) * ((a <= 0.25 ? ((16 * a - 12) * a + 4) * a : Math.Sqrt(a)) - a) },
+            { "Burn", (a, b) => a == 1 ? 1 : b == 0 ? 0 : 1 - Math.Min(1, (1 - a) / b) },
+            { "Dodge", (a, b) => a == 0 ? 0 : b == 1 ? 1 : Math.Min(1, a / (1 - b)) },
+            { "Divide", (a, b) => b == 0 ? 1 : Math.Min(1, a / b) },
         };
         private static readonly string LibraryPath = Path.Combine(AppContext.BaseDirectory, "AddinMediaShader.dll");
         private static readonly Assembly Library;
@@ -41,6 +47,21 @@ namespace AddinMediaShader.Tests
         [InlineData("Difference", 0.3, 0.6)]
         [InlineData("Exclusion", 0.3, 0.6)]
         [InlineData("Phoenix", 0.3, 0.6)]
+        [InlineData("Overlay", 0.3, 0.6)]
+        [InlineData("Overlay", 0.8, 0.6)]
+        [InlineData("HardLight", 0.6, 0.3)]
+        [InlineData("HardLight", 0.6, 0.8)]
+        [InlineData("SoftLight", 0.3, 0.3)]
+        [InlineData("SoftLight", 0.2, 0.8)]
+        [InlineData("SoftLight", 0.6, 0.8)]
+        [InlineData("Burn", 0.3, 0.6)]
+        [InlineData("Burn", 0.3, 0)]
+        [InlineData("Burn", 1, 0)]
+        [InlineData("Dodge", 0.3, 0.6)]
+        [InlineData("Dodge", 0.3, 1)]
+        [InlineData("Dodge", 0, 1)]
+        [InlineData("Divide", 0.3, 0.6)]
+        [InlineData("Divide", 0, 0)]
         public void ShaderBlendsByItsModesFormula(string mode, double a, double b)
         {
             double[][] layers = Layers(a, b);
@@ -74,6 +95,11 @@ namespace AddinMediaShader.Tests
         private static double[][] Layers(double a, double b)
         {
             return new[] { new[] { a, 0.25, 0.9, 0.8 }, new[] { b, 0.7, 0.4, 0.5 }, new[] { 0.2, 0.5, 0.1, 0.6 } };
+        }
+
+        private static double HardLight(double a, double b)
+        {
+            return b <= 0.5 ? 2 * a * b : 1 - 2 * (1 - a) * (1 - b);
         }
 
         private static double[] Expected(Func<double, double, double> f, double[][] layers, double alpha)
