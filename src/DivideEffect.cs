@@ -23,11 +23,11 @@ namespace AddinMediaShader
             this.UpdateShaderValue(BlendProperty);
             this.UpdateShaderValue(GuideProperty);
         }
-        public DivideEffect(Brush brush, Brush guide)
+        public DivideEffect(Brush blend, Brush guide)
         {
             this.PixelShader = pixelShader;
             this.DdxUvDdyUvRegisterIndex = 6;
-            this.Blend = brush;
+            this.Blend = blend;
             this.Guide = guide;
             this.UpdateShaderValue(InputProperty);
             this.UpdateShaderValue(BlendProperty);
